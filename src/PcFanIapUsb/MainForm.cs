@@ -560,9 +560,6 @@ namespace PcFanIapUsb
 					ProcResult = false;
 					// Setting iapExeStep to 1 is what starts the update on the next tick. ProcEnd
 					// then closes the form when the state machine finishes.
-					this.sysTickTimer.Tick +=
-						new System.EventHandler(this.sysTickTimer_Tick);
-
 				}
 			}
 
@@ -1924,6 +1921,7 @@ namespace PcFanIapUsb
 			// 
 			this.sysTickTimer.Enabled = true;
 			this.sysTickTimer.Interval = 50;
+			this.sysTickTimer.Tick += new System.EventHandler(this.sysTickTimer_Tick);
 			// 
 			// fileTextBox
 			// 
@@ -2048,7 +2046,7 @@ namespace PcFanIapUsb
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-			this.ClientSize = new System.Drawing.Size(1, 1);
+			this.ClientSize = new System.Drawing.Size(972, 504);
 			this.Controls.Add(this.restoreCheckBox);
 			this.Controls.Add(this.deviceComboBox);
 			this.Controls.Add(this.timeLabel);
