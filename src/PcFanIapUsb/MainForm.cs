@@ -490,6 +490,13 @@ namespace PcFanIapUsb
 		/// </summary>
 		private void MainForm_Load(object sender, System.EventArgs e)
 		{
+			// Under Mono, setting ShowInTaskbar below recreates the window and raises Load again.
+			if(formLoaded == true)
+			{
+				return;
+			}
+			formLoaded = true;
+
 			//获得当前执行项目及版本
 			string exeFileName = Process.GetCurrentProcess().MainModule.FileName;
 
@@ -566,6 +573,7 @@ namespace PcFanIapUsb
 		}
 
 		private string[] args;
+		private bool formLoaded;
 		private bool ProcEnd;
 		public bool ProcResult;
 
@@ -727,12 +735,16 @@ namespace PcFanIapUsb
 		//APP方式:鼠标:目标地址:校验值
 		private void tcpSendEndCommand(int addr,int sum)
 		{
-			int num = frameParaLenMin + 4;
+			int num = frameParaLenMin + 8;
 			byte[] para = new byte[frameParaLenMax+1];
 			para[0] = (byte)addr;
 			para[1] = (byte)(addr>>8);
 			para[2] = (byte)(addr>>16);
 			para[3] = (byte)(addr>>24);	
+			para[4] = (byte)sum;
+			para[5] = (byte)(sum>>8);
+			para[6] = (byte)(sum>>16);
+			para[7] = (byte)(sum>>24);
 			tcpSendCommand(0x73,para,0,num); 
 		}
 
@@ -1364,7 +1376,6 @@ namespace PcFanIapUsb
 						{
 							iapExeStep = 501;
 							logTextBox.AppendText("重新复位\r\n");
-							ProcEnd = true;
 						}
 						else
 						{

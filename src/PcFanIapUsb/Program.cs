@@ -12,7 +12,13 @@ namespace PcFanIapUsb
 		public static int Main(string[] args)
 		{
 			MainForm mainForm = new MainForm(args);
-			Application.Run(mainForm);
+			// Load closes the form itself when an unattended start can't load its file. Under Mono,
+			// Application.Run never returns for a form closed while it loads, so it is shown first.
+			mainForm.Show();
+			if(mainForm.IsDisposed == false)
+			{
+				Application.Run(mainForm);
+			}
 			return mainForm.ProcResult ? 0 : 1;
 		}
 	}

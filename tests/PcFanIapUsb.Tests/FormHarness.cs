@@ -40,6 +40,35 @@ namespace PcFanIapUsb.Tests
 
 		public string iniPath { get { return Path.Combine(dir, "PcFanIapUsb.ini"); } }
 
+		/// <summary>
+		/// Writes an Intel HEX file into the working directory and returns its path.
+		/// </summary>
+		public string writeFile(string name, params string[] lines)
+		{
+			File.WriteAllLines(Path.Combine(dir, name), lines);
+			return Path.Combine(dir, name);
+		}
+
+		public static string hexRecord(int type, int addr, params byte[] data)
+		{
+			byte[] bytes = new byte[] { (byte)data.Length, (byte)(addr >> 8), (byte)addr, (byte)type }.Concat(data).ToArray();
+			return ":" + BitConverter.ToString(bytes).Replace("-", "") + ((byte)-bytes.Sum(b => b)).ToString("X2");
+		}
+
+		/// <summary>
+		/// An application of dataLen bytes (0, 1, 2, ...) from 0x08005000, in 16-byte records.
+		/// </summary>
+		public static string[] appHex(int dataLen)
+		{
+			var lines = new System.Collections.Generic.List<string> { hexRecord(0x04, 0, 0x08, 0x00) };
+			for(int posi = 0; posi < dataLen; posi += 16)
+			{
+				lines.Add(hexRecord(0x00, 0x5000 + posi, Enumerable.Range(posi, Math.Min(16, dataLen - posi)).Select(i => (byte)i).ToArray()));
+			}
+			lines.Add(hexRecord(0x01, 0));
+			return lines.ToArray();
+		}
+
 		public string log { get { return field<TextBox>("logTextBox").Text; } }
 
 		public MainForm show(params string[] args)
