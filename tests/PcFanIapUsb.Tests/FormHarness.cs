@@ -41,12 +41,13 @@ namespace PcFanIapUsb.Tests
 		public string iniPath { get { return Path.Combine(dir, "PcFanIapUsb.ini"); } }
 
 		/// <summary>
-		/// Writes an Intel HEX file into the working directory and returns its path.
+		/// Writes a text file (a HEX file, or one that fails to load) into the working directory and returns its path.
 		/// </summary>
 		public string writeFile(string name, params string[] lines)
 		{
-			File.WriteAllLines(Path.Combine(dir, name), lines);
-			return Path.Combine(dir, name);
+			string path = Path.Combine(dir, name);
+			File.WriteAllLines(path, lines);
+			return path;
 		}
 
 		public static string hexRecord(int type, int addr, params byte[] data)
