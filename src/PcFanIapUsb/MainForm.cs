@@ -547,11 +547,13 @@ namespace PcFanIapUsb
 					if(appDataLen == 0)
 					{
 						MessageBox.Show("请先加载应用程序文件");
+						ProcEnd = true;
 						return;
 					}
 					if(thisHidComOpened ==false)
 					{
 						MessageBox.Show("设备未打开,可能是设备未连上");
+						ProcEnd = true;
 						return;
 					}
 					if(iapExeStep != 0)

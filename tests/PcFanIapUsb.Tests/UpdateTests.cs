@@ -57,30 +57,62 @@ namespace PcFanIapUsb.Tests
 			}
 		}
 
+		/// <summary>
+		/// Runs body on an STA thread of its own, as in a process of its own, and tells whether it ended
+		/// in time, so a start that never ends fails the test instead of hanging it. What the closed
+		/// windows leave in the thread's message queue ends with it and reaches no later window.
+		/// </summary>
+		private static bool runOnOwnThread(ThreadStart body)
+		{
+			Thread thread = new Thread(body);
+			thread.IsBackground = true;
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+			return thread.Join(30000);
+		}
+
 		[Fact]
 		public void unattendedStartFlashesTheFanAndExitsWithItsResult()
 		{
-			int flashedExit = -1, badFileExit = -1, flashedMessageBoxes = -1, messageBoxes = -1;
-			// Its own thread, so a start that never ends fails the test instead of hanging it.
-			Thread thread = new Thread(() =>
+			int flashedExit = -1, badFileExit = -1, flashedMessageBoxes = -1, badFileMessageBoxes = -1;
+			Assert.True(runOnOwnThread(() =>
 			{
 				using(FormHarness harness = new FormHarness())
 				{
 					flashedExit = Program.Main(new[] { "silence", "reset", harness.writeFile("app.hex", FormHarness.appHex(300)) });
 					flashedMessageBoxes = harness.closedMessageBoxes;
-					badFileExit = Program.Main(new[] { "silence", "reset", harness.writeFile("bad.hex", "garbage") });
-					messageBoxes = harness.closedMessageBoxes;
 				}
-			});
-			thread.IsBackground = true;
-			thread.SetApartmentState(ApartmentState.STA);
-			thread.Start();
-
-			Assert.True(thread.Join(30000), "the unattended start did not end");
+			}) && runOnOwnThread(() =>
+			{
+				using(FormHarness harness = new FormHarness())
+				{
+					badFileExit = Program.Main(new[] { "silence", "reset", harness.writeFile("bad.hex", "garbage") });
+					badFileMessageBoxes = harness.closedMessageBoxes;
+				}
+			}), "the unattended start did not end");
 			Assert.Equal(0, flashedExit);
 			Assert.Equal(0, flashedMessageBoxes);
 			Assert.Equal(1, badFileExit);
-			Assert.NotEqual(0, messageBoxes - flashedMessageBoxes);	//the file's error
+			Assert.NotEqual(0, badFileMessageBoxes);	//the file's error
+
+			// An empty image, or a fan that isn't found, is reported, and then the window closes itself.
+			string leftOpen = "";
+			Assert.True(runOnOwnThread(() =>
+			{
+				foreach(string pid in new[] { "D001", "D002" })
+				{
+					using(FormHarness harness = new FormHarness())
+					{
+						File.WriteAllLines(harness.iniPath, StartTests.defaultIni.Select(line => line == "D001" ? pid : line), Encoding.Default);
+						harness.show("silence", "reset", harness.writeFile("app.hex", FormHarness.appHex(pid == "D001" ? 0 : 300)));
+						if(!harness.waitUntil(() => harness.form.IsDisposed && harness.field<bool>("ProcEnd"), 3000))
+						{
+							leftOpen += pid;
+						}
+					}
+				}
+			}));
+			Assert.Equal("", leftOpen);
 		}
 
 		[Fact]
