@@ -1126,7 +1126,7 @@ namespace PcFanIapUsb
 				iapExeTimerMs = 0;
 				iapRetryCounter = 0;
 				// Discards leftover receive bytes before waiting for the first reply.
-				iapPollFrameClear(uartReceFrameLen);
+				iapPollFrameClear(uartPollFrameCounter);
 				logTextBox.AppendText("开始IAP\r\n");
 				logTextBox.AppendText("开始测试通讯\r\n");
 			}
@@ -1739,7 +1739,7 @@ namespace PcFanIapUsb
 			// Stopping the state machine only stops sending from this side. The receive buffer is
 			// cleared so that late replies do not match the next run.
 			iapExeStep = 0;
-			iapPollFrameClear(uartReceFrameLen);
+			iapPollFrameClear(uartPollFrameCounter);
 		}
 
 		private void restoreCheckBox_CheckedChanged(object sender, System.EventArgs e)
