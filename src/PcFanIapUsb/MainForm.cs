@@ -804,8 +804,8 @@ namespace PcFanIapUsb
 					curNum--;
 					continue;
 				}
-				byte taskPlusLen = uartPollFramePool[curStart+1];
-				if(taskPlusLen < 1 || taskPlusLen > frameDataLenMax)
+				byte frameDatLen = uartPollFramePool[curStart+1];
+				if(frameDatLen < 1 || frameDatLen > frameDataLenMax)
 				{
 					curStart++;
 					curNum--;
@@ -824,7 +824,7 @@ namespace PcFanIapUsb
 					uartPollFrameCounter = curNum;
 					uartPollFrameHeadOk = true;
 					// Full expected frame length, e.g. length byte 2 gives 7 bytes.
-					uartPollFrameMarkLen = taskPlusLen + framePlusLen;
+					uartPollFrameMarkLen = frameDatLen + framePlusLen;
 					return true;
 				}
 				curStart++;		//**头部信息错误,向后偏移一字节
@@ -852,23 +852,23 @@ namespace PcFanIapUsb
 		}
 
 		/// <summary>
-		/// Checks the XOR byte, which sits at markLen-2. On mismatch only the first byte is
+		/// Checks the XOR byte, which sits at markLen-frameTailLen. On mismatch only the first byte is
 		/// dropped, so the scan restarts one byte later and a real frame hidden behind a false 0xAA
 		/// is not lost.
 		/// </summary>
 		private bool iapPollFrameTail()
 		{
-			byte taskPlusLen;
+			byte checkSumPosi;
 			byte checkSum;
 			int i;
 			
-			taskPlusLen = (byte)(uartPollFrameMarkLen - 2);
+			checkSumPosi = (byte)(uartPollFrameMarkLen - frameTailLen);
 			checkSum = 0;
-			for(i=0; i<taskPlusLen; i++)
+			for(i=0; i<checkSumPosi; i++)
 			{
 				checkSum ^= uartPollFramePool[i];
 			}
-			if(checkSum != uartPollFramePool[taskPlusLen])
+			if(checkSum != uartPollFramePool[checkSumPosi])
 			{
 				//**尾部信息错误,去除当前头部向后偏移一字节
 				uartPollFrameHeadOk = false;
