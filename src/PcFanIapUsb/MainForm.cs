@@ -365,8 +365,7 @@ namespace PcFanIapUsb
 
 				readLine = reader.ReadLine();
 				// Boolean.Parse accepts the "True"/"False" text written by saveOptionConfig.
-				bool iapEndRestoreTemp = Boolean.Parse(readLine);	
-				iapEndRestore = iapEndRestoreTemp;
+				iapEndRestore = Boolean.Parse(readLine);
 
 				readLine = reader.ReadLine();
 				if(readLine != "选项配置结束")
@@ -983,17 +982,15 @@ namespace PcFanIapUsb
 				 &&(datNum==5))
 				{
 					int i;
-					int temp;
 					int addr;
 					i = frameParaPosi + 3;
-					temp = uartReceFramePool[i--];
-					temp <<= 8;
-					temp += uartReceFramePool[i--];
-					temp <<= 8;
-					temp += uartReceFramePool[i--];
-					temp <<= 8;
-					temp += uartReceFramePool[i--];
-					addr = temp;
+					addr = uartReceFramePool[i--];
+					addr <<= 8;
+					addr += uartReceFramePool[i--];
+					addr <<= 8;
+					addr += uartReceFramePool[i--];
+					addr <<= 8;
+					addr += uartReceFramePool[i--];
 					if((addr==appDataBaseAddr + iapDataSendCounter) 
 							&& (uartReceFramePool[frameParaPosi+4]==0x01))
 					{
