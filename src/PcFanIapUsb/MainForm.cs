@@ -168,7 +168,7 @@ namespace PcFanIapUsb
 			deviceConfigTab[pcFanIndex].appFileSizeMax = pcFanAppFileSizeMax;
 
 			deviceNum = defaultDeviceNum;
-			curDeviceIndex = 0;
+			curDeviceIndex = pcFanIndex;
 
 			iapEndRestore = false;
 		}
